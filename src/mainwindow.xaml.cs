@@ -119,6 +119,7 @@ namespace WEI
             // by name, are read.
             string folderpath = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + @"\Performance\WinSAT\DataStore";
             var info = new DirectoryInfo(folderpath);
+            if (!info.Exists) return; //No assessment has been run yet.
             // The newest file by write time wins, although the label shows its creation time.
             var files = info.GetFiles("*Formal*.xml").OrderByDescending(f => f.LastWriteTime);
             if (files.Count() == 0) return; //Something has gone wrong.
@@ -265,7 +266,7 @@ namespace WEI
                 sf.Filter = "*.png|*.png";
                 sf.FileName = "";
                 // Cancelling the save dialog abandons the capture without writing anything.
-                if (!sf.ShowDialog().Value) return;
+                if (!sf.ShowDialog().Value) { gfxScreenshot.Dispose(); bmpScreenshot.Dispose(); return; }
                 fname = sf.FileName;                
             }
             else
@@ -279,6 +280,7 @@ namespace WEI
             //Save the screenshot and work with it appropriately
             bmpScreenshot.Save(fname, System.Drawing.Imaging.ImageFormat.Png);
             gfxScreenshot.Dispose();
+            bmpScreenshot.Dispose();
             
             // Only the upload path continues. An empty URL means the upload failed or the link was
             // not found, so no dialog is shown.
@@ -286,6 +288,7 @@ namespace WEI
             {
                 //Upload to Imgur
                 string imgurUrl = uploadImage(fname);
+                File.Delete(fname);
                 if (imgurUrl.Length > 0) new UrlWindow(imgurUrl) { Owner = this }.ShowDialog();
             }
         }
@@ -311,7 +314,9 @@ namespace WEI
                         line = responseStream.ReadLine();
                         if ((line != null) && (line.Contains("link")))
                         {
-                            line = line.Substring(line.IndexOf(":", StringComparison.Ordinal) - 4, (line.Length - line.IndexOf(":", StringComparison.Ordinal)));
+                            // The link starts after the tag's ">" before its scheme's ":", so both
+                            // http and https links are kept whole.
+                            line = line.Substring(line.LastIndexOf(">", line.IndexOf(":", StringComparison.Ordinal), StringComparison.Ordinal) + 1);
                             line = line.Substring(0, line.IndexOf("<", StringComparison.Ordinal));
                             // Any later line containing "link" overwrites earlier matches, so the
                             // last one is returned.

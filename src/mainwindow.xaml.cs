@@ -73,7 +73,7 @@ namespace WEI
         /// Highlights a subscore whose text equals the base score. Both sides are compared as
         /// formatted text, so they must come from FormatScore under the same culture.
         /// </summary>
-        private void ColorizeMimimal(Label curLabel)
+        private void ColorizeMinimal(Label curLabel)
         {
             if (curLabel.Content.ToString() == lblSystemScore.Content.ToString())
             {
@@ -81,10 +81,10 @@ namespace WEI
             }
         }
         /// <summary>
-        /// HTML counterpart of ColorizeMimimal. It returns the extra class name, with its leading
+        /// HTML counterpart of ColorizeMinimal. It returns the extra class name, with its leading
         /// space, for a subscore equal to the base score.
         /// </summary>
-        private string GetStyleForMimimal(Label curLabel)
+        private string GetStyleForMinimal(Label curLabel)
         {
             if (curLabel.Content.ToString() == lblSystemScore.Content.ToString())
             {
@@ -128,30 +128,30 @@ namespace WEI
 
             XDocument xmlDocument = XDocument.Load(curfile.FullName);
 
-            // The base score must be set before any ColorizeMimimal call, because each call
+            // The base score must be set before any ColorizeMinimal call, because each call
             // compares against it. First throws if an element is absent.
             XElement node00 = xmlDocument.Descendants("SystemScore").First();
             lblSystemScore.Content = FormatScore(node00.Value);
 
             XElement node10 = xmlDocument.Descendants("MemoryScore").First();
             valMemory.Content = FormatScore(node10.Value);
-            ColorizeMimimal(valMemory);
+            ColorizeMinimal(valMemory);
 
             XElement node20 = xmlDocument.Descendants("CpuScore").First();
             valProcessor.Content = FormatScore(node20.Value);
-            ColorizeMimimal(valProcessor);
+            ColorizeMinimal(valProcessor);
 
             XElement node30 = xmlDocument.Descendants("GraphicsScore").First();
             valGraphics.Content = FormatScore(node30.Value);
-            ColorizeMimimal(valGraphics);
+            ColorizeMinimal(valGraphics);
 
             XElement node40 = xmlDocument.Descendants("DiskScore").First();
             valDisk.Content = FormatScore(node40.Value);
-            ColorizeMimimal(valDisk);
+            ColorizeMinimal(valDisk);
 
             XElement node50 = xmlDocument.Descendants("GamingScore").First();
             valDesktopGraphics.Content = FormatScore(node50.Value);
-            ColorizeMimimal(valDesktopGraphics);
+            ColorizeMinimal(valDesktopGraphics);
             
             // Reached only after every score loaded, so the link text reads as a rerun only when
             // results exist.
@@ -412,20 +412,20 @@ namespace WEI
                 html += "<tr>";
                 // The base score cell spans all five subscore rows, mirroring the RowSpan of the
                 // on-screen grid. The subscore cells take the currentscore class under the same
-                // rule as ColorizeMimimal.
-                html += "<td class=\"bold datacell\">Processor</td><td class=\"datacell\">Calculations per second</td><td class=\"subscorecell" + GetStyleForMimimal(valProcessor) + "\">" + valProcessor.Content.ToString() + "</td><td rowspan=\"5\" class=\"scorecell\"><div class=\"score\"><span class=\"scorevalue\">" + lblSystemScore.Content.ToString() + "</span></div></td>";
+                // rule as ColorizeMinimal.
+                html += "<td class=\"bold datacell\">Processor</td><td class=\"datacell\">Calculations per second</td><td class=\"subscorecell" + GetStyleForMinimal(valProcessor) + "\">" + valProcessor.Content.ToString() + "</td><td rowspan=\"5\" class=\"scorecell\"><div class=\"score\"><span class=\"scorevalue\">" + lblSystemScore.Content.ToString() + "</span></div></td>";
                 html += "</tr>";
                 html += "<tr>";
-                html += "<td class=\"bold datacell\">Memory (RAM)</td><td class=\"datacell\">Memory operations per second</td><td class=\"subscorecell" + GetStyleForMimimal(valMemory) + "\">" + valMemory.Content.ToString() + "</td>";
+                html += "<td class=\"bold datacell\">Memory (RAM)</td><td class=\"datacell\">Memory operations per second</td><td class=\"subscorecell" + GetStyleForMinimal(valMemory) + "\">" + valMemory.Content.ToString() + "</td>";
                 html += "</tr>";
                 html += "<tr>";
-                html += "<td class=\"bold datacell\">Graphics</td><td class=\"datacell\">Desktop graphics performance</td><td class=\"subscorecell" + GetStyleForMimimal(valGraphics) + "\">" + valGraphics.Content.ToString() + "</td>";
+                html += "<td class=\"bold datacell\">Graphics</td><td class=\"datacell\">Desktop graphics performance</td><td class=\"subscorecell" + GetStyleForMinimal(valGraphics) + "\">" + valGraphics.Content.ToString() + "</td>";
                 html += "</tr>";
                 html += "<tr>";
-                html += "<td class=\"bold datacell\">Desktop graphics</td><td class=\"datacell\">3D business and gaming graphics performance</td><td class=\"subscorecell" + GetStyleForMimimal(valDesktopGraphics) + "\">" + valDesktopGraphics.Content.ToString() + "</td>";                
+                html += "<td class=\"bold datacell\">Desktop graphics</td><td class=\"datacell\">3D business and gaming graphics performance</td><td class=\"subscorecell" + GetStyleForMinimal(valDesktopGraphics) + "\">" + valDesktopGraphics.Content.ToString() + "</td>";                
                 html += "</tr>";
                 html += "<tr class=\"ftr\">";
-                html += "<td class=\"bold datacell\">Primary hard drive</td><td class=\"datacell\">Disk data transfer rate</td><td class=\"subscorecell" + GetStyleForMimimal(valDisk) + "\">" + valDisk.Content.ToString() + "</td>";
+                html += "<td class=\"bold datacell\">Primary hard drive</td><td class=\"datacell\">Disk data transfer rate</td><td class=\"subscorecell" + GetStyleForMinimal(valDisk) + "\">" + valDisk.Content.ToString() + "</td>";
                 html += "</tr>";
                 html += "</table>";
                 html += "<div class=\"spam\"><a href=\"http://dradavia.com\" title=\"Created with Dradavia WEI tool\">Created with Dradavia WEI tool</a></div>";

@@ -130,27 +130,21 @@ namespace WEI
 
             // The base score must be set before any ColorizeMinimal call, because each call
             // compares against it. First throws if an element is absent.
-            XElement node00 = xmlDocument.Descendants("SystemScore").First();
-            lblSystemScore.Content = FormatScore(node00.Value);
+            lblSystemScore.Content = FormatScore(xmlDocument.Descendants("SystemScore").First().Value);
 
-            XElement node10 = xmlDocument.Descendants("MemoryScore").First();
-            valMemory.Content = FormatScore(node10.Value);
+            valMemory.Content = FormatScore(xmlDocument.Descendants("MemoryScore").First().Value);
             ColorizeMinimal(valMemory);
 
-            XElement node20 = xmlDocument.Descendants("CpuScore").First();
-            valProcessor.Content = FormatScore(node20.Value);
+            valProcessor.Content = FormatScore(xmlDocument.Descendants("CpuScore").First().Value);
             ColorizeMinimal(valProcessor);
 
-            XElement node30 = xmlDocument.Descendants("GraphicsScore").First();
-            valGraphics.Content = FormatScore(node30.Value);
+            valGraphics.Content = FormatScore(xmlDocument.Descendants("GraphicsScore").First().Value);
             ColorizeMinimal(valGraphics);
 
-            XElement node40 = xmlDocument.Descendants("DiskScore").First();
-            valDisk.Content = FormatScore(node40.Value);
+            valDisk.Content = FormatScore(xmlDocument.Descendants("DiskScore").First().Value);
             ColorizeMinimal(valDisk);
 
-            XElement node50 = xmlDocument.Descendants("GamingScore").First();
-            valDesktopGraphics.Content = FormatScore(node50.Value);
+            valDesktopGraphics.Content = FormatScore(xmlDocument.Descendants("GamingScore").First().Value);
             ColorizeMinimal(valDesktopGraphics);
             
             // Reached only after every score loaded, so the link text reads as a rerun only when

@@ -288,13 +288,12 @@ namespace WEI
         }
 
         //Upload to Imgur
-        private string uploadImage(string xOut)
+        private string uploadImage(string fileToUpload)
         {
             string res = "";
             try
             {
                 string ImgurClientId = "YOUR_IMGUR_CLIENT_ID";
-                string fileToUpload = xOut;
                 using (WebClient client = new WebClient())
                 {
                     var data = new NameValueCollection();
@@ -333,7 +332,7 @@ namespace WEI
                 MessageBoxResult mr = MessageBox.Show("Sorry, there was an error in uploading the file!\nThe error says:\n" + message + "\nTry again?", this.Title, MessageBoxButton.YesNo, MessageBoxImage.Warning);
                 // Yes retries by recursion, re-reading the same file. Each failed attempt asks
                 // again, and only No ends the chain.
-                if (mr == MessageBoxResult.Yes) res = uploadImage(xOut);
+                if (mr == MessageBoxResult.Yes) res = uploadImage(fileToUpload);
             }
             return res;
         }
